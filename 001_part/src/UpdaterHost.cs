@@ -23,7 +23,7 @@ internal static class UpdaterHost
     /// Writes without a BOM and throws on invalid UTF-8 instead of replacing bytes.
     /// </summary>
     private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
-    private static readonly string Data = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
+    private static readonly string Data = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
     /// <summary>
     /// Data is the helper's own folder; its parent, Root, holds the extension files.
     /// </summary>
@@ -67,10 +67,10 @@ internal static class UpdaterHost
     }
     private static string Child(string parent, string name)
     {
-        string path = Path.GetFullPath(Path.Combine(parent, name));
-        // The trailing backslash stops a sibling such as "C:\a\bc" from passing as a child of
+        string path = Path.GetFullPath(Path.Combine(parent, name.Replace('\\', Path.DirectorySeparatorChar)));
+        // The trailing separator stops a sibling such as "C:\a\bc" from passing as a child of
         // "C:\a\b".
-        if (!path.StartsWith(Path.GetFullPath(parent).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!path.StartsWith(Path.GetFullPath(parent).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new Exception("拒绝越界路径。");
         NoLinks(path);
         return path;

@@ -46,9 +46,9 @@ internal static class SetupCore
     internal static string Hash(byte[] bytes) { using(SHA256 h=SHA256.Create()) return BitConverter.ToString(h.ComputeHash(bytes)).Replace("-","").ToLowerInvariant(); }
     internal static string Id(string root)
     {
-        // Trimming the trailing backslash and upper-casing the drive letter make "c:\x\" and
+        // Trimming the trailing separator and upper-casing the drive letter make "c:\x\" and
         // "C:\x" give the same id.
-        string p=Path.GetFullPath(root).TrimEnd('\\');
+        string p=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         if(p.Length>1&&p[1]==':')p=char.ToUpperInvariant(p[0])+p.Substring(1);
         // Maps the first 32 hex digits of the SHA-256 of the UTF-16 path onto 'a'..'p' (0→a, a→k,
         // f→p), so "0a3f" becomes "akdp". The same id appears in allowed_origins and the host
@@ -65,10 +65,10 @@ internal static class SetupCore
     }
     internal static string Child(string root,string relative)
     {
-        string p=Path.GetFullPath(Path.Combine(root,relative));
-        // The appended backslash stops "C:\abc" from matching "C:\abcdef", and it also rejects the
+        string p=Path.GetFullPath(Path.Combine(root,relative.Replace('\\',Path.DirectorySeparatorChar)));
+        // The appended separator stops "C:\abc" from matching "C:\abcdef", and it also rejects the
         // root itself.
-        if(!p.StartsWith(root.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new Exception("拒绝越界路径。");
+        if(!p.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("拒绝越界路径。");
         NoLinks(p);return p;
     }
     /// <summary>
@@ -115,10 +115,10 @@ internal static class SetupCore
     internal static string[] Keys(string id){return (Environment.Is64BitOperatingSystem?new[]{"32","64"}:new[]{"32"}).SelectMany(v=>new[]{"Google\\Chrome","Microsoft\\Edge"}.Select(b=>v+"|Software\\"+b+"\\NativeMessagingHosts\\com.chatscope.updater_"+id)).ToArray();}
     internal static string Target(string target)
     {
-        string p=Path.GetFullPath(target).TrimEnd('\\');
-        // Needs a drive-letter path of at least 8 characters, e.g. "C:\abcde", which rules out
+        string p=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);
+        // Needs a drive-letter or "/" path of at least 8 characters, e.g. "C:\abcde", which rules out
         // drive roots.
-        if(!Regex.IsMatch(p,@"^[A-Za-z]:\\")||p.Length<8)throw new Exception("请选择专用的插件文件夹，不要选择磁盘根目录。");
+        if(!Regex.IsMatch(p,@"^([A-Za-z]:\\|/)")||p.Length<8)throw new Exception("请选择专用的插件文件夹，不要选择磁盘根目录。");
         NoLinks(p);return p;
     }
     internal static string Install(string target,byte[] zip,byte[] helper,IRegistration registry,Action<string> progress)

@@ -9,7 +9,7 @@ internal static class ZipSetupCore
     /// <summary>
     /// Expected lowercase SHA-256 of the helper, in the form Hash returns.
     /// </summary>
-    internal const string HelperHash="999e638a8abf24db63a4836c3c0cf4968250c67084d80d191a01a0edb84fa4ef";
+    internal const string HelperHash="3d5f2ce8b1b77aaaa2b7b8a6810e4bc2d5b30edafcc52e49eb7d5b0def15b250";
     private static byte[] Encode(object o){return new UTF8Encoding(false).GetBytes(SetupCore.Json.Serialize(o));}
     /// <summary>
     /// Sets up the update connection for a folder extracted from the ZIP, without copying package

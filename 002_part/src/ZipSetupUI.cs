@@ -9,8 +9,8 @@ internal static class ZipSetupUI
     static void Main()
     {
         Application.EnableVisualStyles();
-        // BaseDirectory ends with a backslash; trimming leaves the bare folder path.
-        string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+        // BaseDirectory ends with a separator; trimming leaves the bare folder path.
+        string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
         Form f = new Form { Text="ChatScope · 首次启用一键更新", Width=730, Height=400, StartPosition=FormStartPosition.CenterScreen, Font=new Font("Microsoft YaHei UI",10) };
         Label l1 = new Label{Left=24,Top=22,Width=670,Height=65,Text="自动绑定当前插件文件夹，无需复制 ID。\r\n只需启用一次，以后在插件内点击“一键更新”。"};
         TextBox box = new TextBox{Left=24,Top=100,Width=660,ReadOnly=true,Text=folder};

@@ -1,0 +1,2 @@
+// Stand-in for the extension's popup script.
+document.getElementById('update').onclick = () => nativeUpdate('probe');
