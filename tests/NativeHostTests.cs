@@ -90,7 +90,7 @@ public class NativeHostTests : IClassFixture<UpdateServer>
         string pipe = server.Serve(null, "1.0.1"), first = Path.GetTempFileName(), second = Path.GetTempFileName();
         File.WriteAllBytes(first, Lab.Zip(Lab.Extension("1.0.1"))); File.WriteAllBytes(second, Lab.Zip(Lab.Extension("1.0.1")).Concat(new byte[1]).ToArray());
         Lab.Run("mkfifo", Lab.Quote(pipe), out int _);
-        using (Process writer = Process.Start("sh", "-c " + Lab.Quote("cat '" + first + "' > '" + pipe + "'; cat '" + second + "' > '" + pipe + "'")))
+        using (Process writer = Process.Start(new ProcessStartInfo("sh", "-c " + Lab.Quote("cat '" + first + "' > '" + pipe + "'; cat '" + second + "' > '" + pipe + "'")) { UseShellExecute = false }))
         {
             Assert.Equal("更新包校验失败，原版本未修改。", Send("update", "1.0.1")["error"]);
             Assert.True(writer.WaitForExit(10000));
