@@ -86,11 +86,11 @@ public class NativeHostTests : IClassFixture<UpdateServer>
             server.Serve(files, "1.0.1");
             Assert.Equal(error, Send("update", "1.0.1")["error"]);
         }
-        // A named pipe gives latest.json's hash one package and the download another.
+        // A named pipe gives latest.json's hash one package and, once that read is done, the download another.
         string pipe = server.Serve(null, "1.0.1"), first = Path.GetTempFileName(), second = Path.GetTempFileName();
         File.WriteAllBytes(first, Lab.Zip(Lab.Extension("1.0.1"))); File.WriteAllBytes(second, Lab.Zip(Lab.Extension("1.0.1")).Concat(new byte[1]).ToArray());
         Lab.Run("mkfifo", Lab.Quote(pipe), out int _);
-        using (Process writer = Process.Start(new ProcessStartInfo("sh", "-c " + Lab.Quote("cat '" + first + "' > '" + pipe + "'; cat '" + second + "' > '" + pipe + "'")) { UseShellExecute = false }))
+        using (Process writer = Process.Start(new ProcessStartInfo("sh", "-c " + Lab.Quote("cat '" + first + "' > '" + pipe + "'; sleep 1; cat '" + second + "' > '" + pipe + "'")) { UseShellExecute = false }))
         {
             Assert.Equal("更新包校验失败，原版本未修改。", Send("update", "1.0.1")["error"]);
             Assert.True(writer.WaitForExit(10000));
