@@ -69,13 +69,12 @@ class Handler(http.server.BaseHTTPRequestHandler):
         for name in os.listdir(self.folder):
             m = PACKAGE.match(name)
             if m:
-                packages[name] = tuple(int(x) for x in m.group(1).split("."))
+                packages[name] = m.group(1)
         if path == "/downloads/latest.json" and packages:
-            name = max(packages, key=packages.get)
+            name = max(packages, key=lambda n: tuple(int(x) for x in packages[n].split(".")))
             with open(os.path.join(self.folder, name), "rb") as f:
                 digest = hashlib.sha256(f.read()).hexdigest()
-            version = PACKAGE.match(name).group(1)
-            body = {"version": version, "sha256": digest, "url": "https://%s/downloads/%s" % (HOST, name)}
+            body = {"version": packages[name], "sha256": digest, "url": "https://%s/downloads/%s" % (HOST, name)}
             self.send(json.dumps(body).encode(), "application/json")
         elif path.startswith("/downloads/") and path[len("/downloads/"):] in packages:
             with open(os.path.join(self.folder, path[len("/downloads/"):]), "rb") as f:

@@ -6,7 +6,7 @@ using Xunit;
 public class InstallerTests
 {
     private static readonly string Exe = Path.Combine(Lab.Bin, "UpdateInstaller.exe");
-    private static string Install(string root, string version) { return SetupCore.Install(root, Lab.Zip(Lab.Extension(version)), File.ReadAllBytes(Lab.Helper), new UserRegistration(), _ => { }); }
+    private static string Install(string root, string version) { return Lab.Install(root, Lab.Extension(version)); }
     private static object Binding(string root) { return Lab.Read(Path.Combine(root, "native-binding-" + SetupCore.Id(root) + ".json"))["binding"]; }
 
     [Fact]
@@ -47,11 +47,11 @@ public class InstallerTests
         var noGuard = Lab.Extension("1.0.1"); noGuard["background.js"] = "// no guard\n";
         var nested = Lab.Extension("1.0.1"); nested["sub/popup.js"] = nested["popup.js"];
         foreach (var (files, error) in new[] { (noGuard, "客户发送保护缺失。"), (nested, "安装包含不允许的文件。") })
-            Assert.Equal(error, Assert.ThrowsAny<Exception>(() => SetupCore.Install(root, Lab.Zip(files), File.ReadAllBytes(Lab.Helper), new UserRegistration(), _ => { })).Message);
+            Assert.Equal(error, Assert.ThrowsAny<Exception>(() => Lab.Install(root, files)).Message);
         Assert.Equal(before, Lab.Snapshot(root));
 
         // A failure after the files are written rolls them back.
-        Assert.Equal("注册失败", Assert.ThrowsAny<Exception>(() => SetupCore.Install(root, Lab.Zip(Lab.Extension("1.0.1")), File.ReadAllBytes(Lab.Helper), new FailingRegistration(), _ => { })).Message);
+        Assert.Equal("注册失败", Assert.ThrowsAny<Exception>(() => Lab.Install(root, Lab.Extension("1.0.1"), new FailingRegistration())).Message);
         Assert.Equal(before, Lab.Snapshot(root));
     }
 }

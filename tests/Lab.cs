@@ -37,6 +37,11 @@ internal static class Lab
             return ms.ToArray();
         }
     }
+    /// <summary>SetupCore.Install of these package files and the built helper, as the installer calls it.</summary>
+    internal static string Install(string root, Dictionary<string, string> files, IRegistration registry = null)
+    {
+        return SetupCore.Install(root, Zip(files), File.ReadAllBytes(Helper), registry ?? new UserRegistration(), _ => { });
+    }
     internal static void Write(string dir, Dictionary<string, string> files)
     {
         Directory.CreateDirectory(dir);
@@ -52,11 +57,9 @@ internal static class Lab
             .Select(f => f.Substring(dir.Length) + " " + SetupCore.Hash(File.ReadAllBytes(f))));
     }
 
-    internal static string Run(string file, string args, out int exit, IDictionary<string, string> env = null)
+    internal static string Run(string file, string args, out int exit)
     {
-        var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
-        if (env != null) foreach (var e in env) psi.EnvironmentVariables[e.Key] = e.Value;
-        using (Process p = Process.Start(psi))
+        using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
         {
             string output = p.StandardOutput.ReadToEnd();
             if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(file + " " + args); }

@@ -33,7 +33,7 @@ public class NativeHostTests : IClassFixture<UpdateServer>
     public NativeHostTests(UpdateServer server)
     {
         this.server = server; root = Lab.NewDir();
-        string id = SetupCore.Install(root, Lab.Zip(Lab.Extension("1.0.0")), File.ReadAllBytes(Lab.Helper), new UserRegistration(), _ => { });
+        string id = Lab.Install(root, Lab.Extension("1.0.0"));
         manifest = Path.Combine(root, "updater-data", "native-" + id + ".json");
         binding = (string)Lab.Read(manifest)["binding"];
     }
@@ -88,7 +88,8 @@ public class NativeHostTests : IClassFixture<UpdateServer>
         }
         // A named pipe gives latest.json's hash one package and, once that read is done, the download another.
         string pipe = server.Serve(null, "1.0.1"), first = Path.GetTempFileName(), second = Path.GetTempFileName();
-        File.WriteAllBytes(first, Lab.Zip(Lab.Extension("1.0.1"))); File.WriteAllBytes(second, Lab.Zip(Lab.Extension("1.0.1")).Concat(new byte[1]).ToArray());
+        byte[] package = Lab.Zip(Lab.Extension("1.0.1"));
+        File.WriteAllBytes(first, package); File.WriteAllBytes(second, package.Concat(new byte[1]).ToArray());
         Lab.Run("mkfifo", Lab.Quote(pipe), out int _);
         using (Process writer = Process.Start(new ProcessStartInfo("sh", "-c " + Lab.Quote("cat '" + first + "' > '" + pipe + "'; sleep 1; cat '" + second + "' > '" + pipe + "'")) { UseShellExecute = false }))
         {
