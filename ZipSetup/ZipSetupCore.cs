@@ -36,20 +36,18 @@ internal static class ZipSetupCore
         using(FileStream setupLock=new FileStream(SetupCore.Child(root,"updater-data\\native-update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
         {
         Recover(root,registry);
-        // Here configFile is the binding file and regFile is the host manifest the registry points
-        // to.
-        string configFile="native-binding-"+id+".json",regFile="updater-data\\native-"+id+".json",token=Guid.NewGuid().ToString("N");
-        if(File.Exists(SetupCore.Child(root,configFile)))
+        string bindingFile="native-binding-"+id+".json",configFile="updater-data\\native-"+id+".json",token=Guid.NewGuid().ToString("N");
+        if(File.Exists(SetupCore.Child(root,bindingFile)))
         {
-            Dictionary<string,object> c=SetupCore.Object(File.ReadAllBytes(SetupCore.Child(root,configFile)));
+            Dictionary<string,object> c=SetupCore.Object(File.ReadAllBytes(SetupCore.Child(root,bindingFile)));
             string old=c.ContainsKey("binding")?Convert.ToString(c["binding"]):"";
             if(System.Text.RegularExpressions.Regex.IsMatch(old,@"^[a-f0-9]{32}$"))token=old;
         }
-        string host="com.chatscope.updater_"+id;string reg=SetupCore.Child(root,regFile);
-        var files=new Dictionary<string,byte[]>{{configFile,Encode(new{binding=token})},{regFile,Encode(new{name=host,description="ChatScope fixed-directory updater",path=helperPath,type="stdio",binding=token,allowed_origins=new[]{"chrome-extension://"+id+"/"}})}};
-        var regs=files.Keys.ToDictionary(k=>k,k=>File.Exists(SetupCore.Child(root,k))?Convert.ToBase64String(File.ReadAllBytes(SetupCore.Child(root,k))):null);var oldRegs=SetupCore.Keys(id).ToDictionary(k=>k,k=>registry.Read(k));
+        string host="com.chatscope.updater_"+id;string reg=SetupCore.Child(root,configFile);
+        var files=new Dictionary<string,byte[]>{{bindingFile,Encode(new{binding=token})},{configFile,Encode(new{name=host,description="ChatScope fixed-directory updater",path=helperPath,type="stdio",binding=token,allowed_origins=new[]{"chrome-extension://"+id+"/"}})}};
+        var backups=files.Keys.ToDictionary(k=>k,k=>File.Exists(SetupCore.Child(root,k))?Convert.ToBase64String(File.ReadAllBytes(SetupCore.Child(root,k))):null);var oldRegs=SetupCore.Keys(id).ToDictionary(k=>k,k=>registry.Read(k));
         string journal=SetupCore.Child(root,"updater-data\\zip-setup-transaction.json");
-        SetupCore.Atomic(journal,Encode(new{root=root,files=regs,registration=oldRegs}));
+        SetupCore.Atomic(journal,Encode(new{root=root,files=backups,registration=oldRegs}));
         try
         {
             foreach(KeyValuePair<string,byte[]> x in files)SetupCore.Atomic(SetupCore.Child(root,x.Key),x.Value);
